@@ -181,6 +181,7 @@ namespace TranSec
             closingWindow.decision.Text = "Are you sure you want to exit, any ongoing stream will be cancelled?";
             closingWindow.Closed += new EventHandler(dec_Closed);
             closingWindow.ShowDialog();
+            e.Cancel = closingWindow.DialogResult != true;
         }
 
         void dec_Closed(object sender, EventArgs e)
