@@ -25,7 +25,7 @@ namespace TranSec.Tests
             }
         }
 
-        private static string Send(string fileName, byte[] content, string password, int port = 25000)
+        private static void Send(string fileName, byte[] content, string password, int port = 25000)
         {
             var path = Path.Combine(Folder, "out-" + fileName);
             File.WriteAllBytes(path, content);
@@ -36,7 +36,6 @@ namespace TranSec.Tests
                 Thread.Sleep(50);
             }
             DecryptMethods.FileDec = File.OpenRead(received);
-            return received;
         }
 
         private static byte[] Decrypted(string fileName)
