@@ -8,7 +8,7 @@ namespace TranSec
         public static string ReadByteString(this BinaryReader reader, int byteLength)
         {
             var dataBytes = reader.ReadBytes(byteLength);
-            return Encoding.ASCII.GetString(dataBytes);
+            return Encoding.UTF8.GetString(dataBytes);
         }
 
     }

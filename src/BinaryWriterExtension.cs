@@ -7,7 +7,7 @@ namespace TranSec
     {
         public static void WriteString(this BinaryWriter writer, string data)
         {
-            var dataBytes = Encoding.ASCII.GetBytes(data);
+            var dataBytes = Encoding.UTF8.GetBytes(data);
             writer.Write(dataBytes.Length);
             writer.Write(dataBytes);
         }

@@ -99,7 +99,7 @@ namespace TranSec
             string fileNameLocal = "";
             string hostName = "";
             string passwordLocal = "";
-            this.Dispatcher.BeginInvoke(new Action(() =>
+            this.Dispatcher.Invoke(new Action(() =>
             {
                 senderButton.IsEnabled = false;
                 senderButton.Content = "Processing";
@@ -117,7 +117,7 @@ namespace TranSec
                 {
                     hostName = (manualName.Text.StartsWith(@"\\")) ? manualName.Text : @"\\" + manualName.Text;
                 }
-            })).Wait(TimeSpan.FromMilliseconds(500));
+            }));
             BackgroundWorker worker = sender as BackgroundWorker;
             try
             {
@@ -187,7 +187,7 @@ namespace TranSec
         void dec_Closed(object sender, EventArgs e)
         {
             DiecisionBox sen = sender as DiecisionBox;
-            if (sen.DialogResult.Value)
+            if (sen.DialogResult == true)
             {
                 Application.Current.Shutdown();
             }
@@ -253,6 +253,10 @@ namespace TranSec
         {
             decButton.IsEnabled = true;
             encFilePath.Text = decOpen.FileName;
+            if (DecryptMethods.FileDec != null)
+            {
+                DecryptMethods.FileDec.Close();
+            }
             DecryptMethods.FileDec = decOpen.OpenFile();
             StartDecryption();
         }

@@ -43,6 +43,7 @@ namespace TranSec
                     }
                 }
                 nextLine.Close();
+                test.Close();
                 availableHosts.Add(new ReceiverNetStats { SystemName = @"\\localhost" });
                 return availableHosts;
             }
@@ -61,9 +62,10 @@ namespace TranSec
 
         public static void SendFile(string path, string fileName, int portNumber, string destinationHost, BackgroundWorker bw, string password = null)
         {
+            FileStream sFile = null;
             try
             {
-                var sFile = File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+                sFile = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read);
                 var memStream = new MemoryStream();
                 var headWriter = new BinaryWriter(memStream);
                 headWriter.WriteString(RequestType.INCOMING_DATA_HEADER);
@@ -137,6 +139,13 @@ namespace TranSec
             catch (Exception ex)
             {
                 LogException(ex);
+            }
+            finally
+            {
+                if (sFile != null)
+                {
+                    sFile.Close();
+                }
             }
         }
 
@@ -311,9 +320,17 @@ namespace TranSec
             }
 
             var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            var hostEntry = System.Net.Dns.GetHostEntry(hostname);
-            var destEndpoint = new System.Net.IPEndPoint(hostEntry.AddressList.Where(addy => addy.AddressFamily == AddressFamily.InterNetwork).First(), port);
-            socket.Connect(destEndpoint);
+            try
+            {
+                var hostEntry = System.Net.Dns.GetHostEntry(hostname);
+                var destEndpoint = new System.Net.IPEndPoint(hostEntry.AddressList.Where(addy => addy.AddressFamily == AddressFamily.InterNetwork).First(), port);
+                socket.Connect(destEndpoint);
+            }
+            catch
+            {
+                socket.Close();
+                throw;
+            }
             return socket;
         }
 

@@ -29,7 +29,16 @@ namespace TranSec.Tests
         {
             var path = Path.Combine(Folder, "out-" + fileName);
             File.WriteAllBytes(path, content);
-            SendMethods.SendFile(path, fileName, port, @"\\localhost", new BackgroundWorker { WorkerReportsProgress = true }, password);
+            File.SetAttributes(path, FileAttributes.ReadOnly);
+            try
+            {
+                SendMethods.SendFile(path, fileName, port, @"\\localhost", new BackgroundWorker { WorkerReportsProgress = true }, password);
+            }
+            finally
+            {
+                // sent or not, the file is released again
+                File.Open(path, FileMode.Open, FileAccess.Read, FileShare.None).Close();
+            }
             var received = Path.Combine(Folder, fileName + ".trans");
             for (int i = 0; i < 200 && !File.Exists(received); i++)
             {
@@ -45,15 +54,15 @@ namespace TranSec.Tests
         }
 
         [Fact]
-        public void SmallFileWithPasswordComesBackWithNamePasswordAndBytes()
+        public void SmallReadOnlyFileWithPasswordComesBackWithNamePasswordAndBytes()
         {
             var content = new byte[3000];
             new Random(1).NextBytes(content);
-            Send("small.bin", content, "s3cret!");
+            Send("smäll.bin", content, "s3cret!");
 
-            Assert.Equal("small.bin", DecryptMethods.ExtractFileName());
+            Assert.Equal("smäll.bin", DecryptMethods.ExtractFileName());
             Assert.Equal("s3cret!", DecryptMethods.CheckForPassword());
-            Assert.Equal(content, Decrypted("small.bin"));
+            Assert.Equal(content, Decrypted("smäll.bin"));
         }
 
         [Fact]
