@@ -8,7 +8,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
-using TranSec;
 
 namespace TranSec
 {
@@ -20,30 +19,30 @@ namespace TranSec
         {
             get
             {
-                var test = new Process();
-                test.StartInfo.FileName = @"net.exe";
-                test.StartInfo.CreateNoWindow = true;
-                test.StartInfo.Arguments = "view";
-                test.StartInfo.RedirectStandardOutput = true;
-                test.StartInfo.UseShellExecute = false;
-                test.StartInfo.RedirectStandardError = true;
-                test.Start();
-                var nextLine = new StreamReader(test.StandardOutput.BaseStream, test.StandardOutput.CurrentEncoding);
+                var netView = new Process();
+                netView.StartInfo.FileName = @"net.exe";
+                netView.StartInfo.CreateNoWindow = true;
+                netView.StartInfo.Arguments = "view";
+                netView.StartInfo.RedirectStandardOutput = true;
+                netView.StartInfo.UseShellExecute = false;
+                netView.StartInfo.RedirectStandardError = true;
+                netView.Start();
+                var output = new StreamReader(netView.StandardOutput.BaseStream, netView.StandardOutput.CurrentEncoding);
                 string line = "";
                 if (availableHosts == null)
                 {
                     availableHosts = new ObservableCollection<ReceiverNetStats>();
                 }
                 availableHosts.Clear();
-                while ((line = nextLine.ReadLine()) != null)
+                while ((line = output.ReadLine()) != null)
                 {
                     if (line.StartsWith(@"\"))
                     {
                         availableHosts.Add(new ReceiverNetStats { SystemName = line.TrimEnd() });
                     }
                 }
-                nextLine.Close();
-                test.Close();
+                output.Close();
+                netView.Close();
                 availableHosts.Add(new ReceiverNetStats { SystemName = @"\\localhost" });
                 return availableHosts;
             }
