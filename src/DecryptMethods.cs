@@ -58,9 +58,7 @@ namespace TranSec
             {
                 using (var destPubKey = CngKey.Import(senderPublicKey, CngKeyBlobFormat.EccPublicBlob))
                 {
-                    var test = generatedKey.DeriveKeyMaterial(destPubKey);
-
-                    decryptProvider.Key = test;
+                    decryptProvider.Key = generatedKey.DeriveKeyMaterial(destPubKey);
                     decryptProvider.IV = iv;
                     decryptProvider.Padding = PaddingMode.PKCS7;
 

@@ -172,11 +172,9 @@ namespace TranSec
             {
                 using (var pubKeys = CngKey.Import(destKeyBlob, CngKeyBlobFormat.EccPublicBlob))
                 {
-                    var test = generatedKey.DeriveKeyMaterial(pubKeys);
-
                     using (var encryptProvider = new AesCryptoServiceProvider())
                     {
-                        encryptProvider.Key = test;
+                        encryptProvider.Key = generatedKey.DeriveKeyMaterial(pubKeys);
                         encryptProvider.GenerateIV();
                         encryptProvider.Padding = PaddingMode.PKCS7;
 
@@ -222,11 +220,9 @@ namespace TranSec
             {
                 using (var destPubKey = CngKey.Import(destRawKey, CngKeyBlobFormat.EccPublicBlob))
                 {
-                    var test = generatedKey.DeriveKeyMaterial(destPubKey);
-
                     using (var encryptProvider = new AesCryptoServiceProvider())
                     {
-                        encryptProvider.Key = test;
+                        encryptProvider.Key = generatedKey.DeriveKeyMaterial(destPubKey);
                         encryptProvider.GenerateIV();
                         encryptProvider.Padding = PaddingMode.PKCS7;
 
